@@ -338,8 +338,9 @@ namespace TorleTec.Controls.AutoCompleteTextBox
 		currentFilterResult = result.Value;
 		currentFilterResultDate = result.Key;
 
-		// Only containers that have already been generated get the hover handler.
-		// ContainerFromIndex returns null for the rest.
+		// The list lays itself out first so the rows shown have containers to get the hover
+		// handler; ContainerFromIndex still returns null for rows not generated.
+		results.UpdateLayout();
 		for (int i = 0; i < results.Items.Count; i++)
 		{
 		  ListBoxItem box = results.ItemContainerGenerator.ContainerFromIndex(i) as ListBoxItem;

@@ -79,18 +79,16 @@ namespace TorleTec.Controls.MultiSelectTreeView
             {
                 if (value == null)
                 {
-                    // Select is lazy and nothing enumerates the result, so this line does not
-                    // change any IsSelected value.
-                    Items.Cast<MultiSelectTreeViewItem>().Select(x => x.IsSelected = false);
-                    this.ClearValue(SelectedItemsSourceProperty);
+                    // A new empty collection rather than the shared default (see the constructor).
+                    this.SetValue(SelectedItemsSourceProperty, new ObservableCollection<object>());
                 }
                 else
                 {
-                    // Also lazy and never enumerated; it would compare against the old
-                    // SelectedItems, since the new value is set only on the next line.
-                    Items.Cast<MultiSelectTreeViewItem>().Select(x => x.IsSelected = SelectedItems.Contains(x));
                     this.SetValue(SelectedItemsSourceProperty, value);
                 }
+                // Each item's IsSelected follows the new list; containers not generated yet are
+                // passed over.
+                SetIsSelectedFromSelectedItems(this);
             }
         }
 
@@ -104,8 +102,8 @@ namespace TorleTec.Controls.MultiSelectTreeView
         #region Dependency Properties
 
         /// <summary>
-        /// The default ObservableCollection is created once in the metadata, so every tree that
-        /// never sets SelectedItems shares that one collection.
+        /// The default ObservableCollection is created once in the metadata and would be shared by
+        /// every tree, so each tree sets its own in its constructor.
         /// </summary>
         public static readonly DependencyProperty SelectedItemsSourceProperty =
           DependencyProperty.Register("SelectedItems", typeof(IList), typeof(MultiSelectTreeView), new FrameworkPropertyMetadata(new ObservableCollection<object>(), FrameworkPropertyMetadataOptions.Inherits));
@@ -118,6 +116,11 @@ namespace TorleTec.Controls.MultiSelectTreeView
         static MultiSelectTreeView()
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(MultiSelectTreeView), new FrameworkPropertyMetadata(typeof(MultiSelectTreeView)));
+        }
+
+        public MultiSelectTreeView()
+        {
+            this.SetValue(SelectedItemsSourceProperty, new ObservableCollection<object>());
         }
         #endregion
 
@@ -194,9 +197,7 @@ namespace TorleTec.Controls.MultiSelectTreeView
                     for (int i = firstId; i <= lastId; i++)
                     {
                         list[i].IsSelected = true;
-                        // The event gets the container here while SelectedItems gets the header,
-                        // unlike the other branches, which report headers.
-                        eventSelectedItems.Add(list[i]);
+                        eventSelectedItems.Add(list[i].Header);
                         if (!SelectedItems.Contains(list[i].Header))
                             SelectedItems.Add(list[i].Header);
                     }
@@ -308,8 +309,7 @@ namespace TorleTec.Controls.MultiSelectTreeView
         }
 
         /// <summary>
-        /// Children are recorded by data item, Items[i], which equals the header only when items
-        /// are their own headers.
+        /// Children are recorded by their container's Header, which equals Items[i] for bound data.
         /// </summary>
         internal void SelectChildNodes(MultiSelectTreeViewItem root, List<Object> eventSelectedItems, List<Object> eventUnselectedItems)
         {
@@ -320,11 +320,11 @@ namespace TorleTec.Controls.MultiSelectTreeView
                 MultiSelectTreeViewItem container = root.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
                 container.IsSelected = true;
 
-                if (!eventSelectedItems.Contains(root.Items[i]))
-                    eventSelectedItems.Add(root.Items[i]);
+                if (!eventSelectedItems.Contains(container.Header))
+                    eventSelectedItems.Add(container.Header);
 
-                if (!SelectedItems.Contains(root.Items[i]))
-                    SelectedItems.Add(root.Items[i]);
+                if (!SelectedItems.Contains(container.Header))
+                    SelectedItems.Add(container.Header);
 
                 SelectChildNodes(container, eventSelectedItems, eventUnselectedItems);
             }
@@ -336,12 +336,12 @@ namespace TorleTec.Controls.MultiSelectTreeView
                 MultiSelectTreeViewItem container = root.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
                 container.IsSelected = false;
 
-                if (!eventUnselectedItems.Contains(root.Items[i]))
-                    eventUnselectedItems.Add(root.Items[i]);
+                if (!eventUnselectedItems.Contains(container.Header))
+                    eventUnselectedItems.Add(container.Header);
 
                 // Remove on an IList does nothing for a missing item, so no Contains check is
                 // needed.
-                SelectedItems.Remove(root.Items[i]);
+                SelectedItems.Remove(container.Header);
 
                 UnselectChildNodes(container, eventSelectedItems, eventUnselectedItems);
             }
@@ -404,6 +404,19 @@ namespace TorleTec.Controls.MultiSelectTreeView
             }
         }
 
+        private void SetIsSelectedFromSelectedItems(ItemsControl container)
+        {
+            for (int i = 0; i < container.Items.Count; i++)
+            {
+                MultiSelectTreeViewItem item = container.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
+                if (item != null)
+                {
+                    item.IsSelected = SelectedItems.Contains(item.Header);
+                    SetIsSelectedFromSelectedItems(item);
+                }
+            }
+        }
+
         /// <summary>
         /// Pre-order flattening: each node comes right before its descendants. Ungenerated
         /// containers give null and fail on the recursive call.
@@ -454,8 +467,8 @@ namespace TorleTec.Controls.MultiSelectTreeView
         /// </summary>
         public void RefreshItems()
         {
-            // Only top-level containers are recalculated; an item whose container is missing is
-            // traced and skipped, so the loop continues.
+            // Each top-level container recalculates itself and every item under it; an item whose
+            // container is missing is traced and skipped, so the loop continues.
             for (int i = 0; i < Items.Count; i++)
             {
                 try
