@@ -184,6 +184,10 @@ namespace TorleTec.Controls.MultiSelectTreeView
                             break;
                     }
 
+                    // An anchor no longer in the tree leaves the clicked item as the whole range.
+                    if (lastId == -1)
+                        lastId = firstId;
+
                     int tmp;
                     // Anchor and clicked item may be in either order; swapping makes the loop run
                     // upward, e.g. clicked 7 with anchor 2 selects 2 to 7.
@@ -315,9 +319,11 @@ namespace TorleTec.Controls.MultiSelectTreeView
         {
             for (int i = 0; i < root.Items.Count; i++)
             {
-                // Needs generated containers; a child whose container has not been generated yet
-                // gives null and throws on the next line.
+                // A child whose container has not been generated yet (e.g. under a collapsed
+                // parent) gives null and is skipped.
                 MultiSelectTreeViewItem container = root.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
+                if (container == null)
+                    continue;
                 container.IsSelected = true;
 
                 if (!eventSelectedItems.Contains(container.Header))
@@ -334,6 +340,8 @@ namespace TorleTec.Controls.MultiSelectTreeView
             for (int i = 0; i < root.Items.Count; i++)
             {
                 MultiSelectTreeViewItem container = root.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
+                if (container == null)
+                    continue;
                 container.IsSelected = false;
 
                 if (!eventUnselectedItems.Contains(container.Header))
@@ -395,6 +403,8 @@ namespace TorleTec.Controls.MultiSelectTreeView
             for (int i = 0; i < container.Items.Count; i++)
             {
                 MultiSelectTreeViewItem treeItem = container.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
+                if (treeItem == null)
+                    continue;
                 // The clicked item keeps its state; nested levels are cleared through the
                 // recursion.
                 if (!treeItem.Equals(selectedItem))
@@ -419,7 +429,7 @@ namespace TorleTec.Controls.MultiSelectTreeView
 
         /// <summary>
         /// Pre-order flattening: each node comes right before its descendants. Ungenerated
-        /// containers give null and fail on the recursive call.
+        /// containers give null and are left out, with what is under them.
         /// </summary>
         internal static IList<MultiSelectTreeViewItem> FlattenTree(ItemsControl container)
         {
@@ -428,6 +438,8 @@ namespace TorleTec.Controls.MultiSelectTreeView
             for (int i = 0; i < container.Items.Count; i++)
             {
                 MultiSelectTreeViewItem item = container.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
+                if (item == null)
+                    continue;
                 list.Add(item);
                 list.AddRange(FlattenTree(item));
 
