@@ -88,7 +88,8 @@ namespace TorleTec.Controls.MultiSelectTreeView
                 }
                 // Each item's IsSelected follows the new list; containers not generated yet are
                 // passed over.
-                SetIsSelectedFromSelectedItems(this);
+                foreach (MultiSelectTreeViewItem item in FlattenTree(this))
+                    item.IsSelected = SelectedItems.Contains(item.Header);
             }
         }
 
@@ -411,19 +412,6 @@ namespace TorleTec.Controls.MultiSelectTreeView
                     treeItem.IsSelected = false;
                 if (treeItem.HasItems)
                     SetNotSelected(treeItem, selectedItem);
-            }
-        }
-
-        private void SetIsSelectedFromSelectedItems(ItemsControl container)
-        {
-            for (int i = 0; i < container.Items.Count; i++)
-            {
-                MultiSelectTreeViewItem item = container.ItemContainerGenerator.ContainerFromIndex(i) as MultiSelectTreeViewItem;
-                if (item != null)
-                {
-                    item.IsSelected = SelectedItems.Contains(item.Header);
-                    SetIsSelectedFromSelectedItems(item);
-                }
             }
         }
 
