@@ -243,16 +243,16 @@ namespace TorleTec.Controls.AutoCompleteTextBox
 		return;
 	  }
 
-	  int resetTextBoxFocus = Text.Length - 1;
+	  int lastSeparatorIndex = Text.Length - 1;
 	  // Stops at the last separator, or at index 0 if none is found. For "ab;c" the separator is
 	  // at 2, so the popup opens only once the caret is past 3, the first character of the current
 	  // entry.
-	  while (resetTextBoxFocus > 0 && Text[resetTextBoxFocus] != Separator)
+	  while (lastSeparatorIndex > 0 && Text[lastSeparatorIndex] != Separator)
 	  {
-		resetTextBoxFocus--;
+		lastSeparatorIndex--;
 	  }
 
-	  if (resetTextBoxFocus == 0 || resetTextBoxFocus + 1 < CaretIndex)
+	  if (lastSeparatorIndex == 0 || lastSeparatorIndex + 1 < CaretIndex)
 	  {
 		popup.IsOpen = true;
 		SetResultsIndex(0);
@@ -530,13 +530,13 @@ namespace TorleTec.Controls.AutoCompleteTextBox
 		default:
 		  // Uses the same separator test as ShowResults, so typing directly after a separator does
 		  // not start a search.
-		  int textBoxSelectedLength = Text.Length - 1;
-		  while (textBoxSelectedLength > 0 && Text[textBoxSelectedLength] != Separator)
+		  int lastSeparatorIndex = Text.Length - 1;
+		  while (lastSeparatorIndex > 0 && Text[lastSeparatorIndex] != Separator)
 		  {
-			textBoxSelectedLength--;
+			lastSeparatorIndex--;
 		  }
 
-		  if (textBoxSelectedLength == 0 || textBoxSelectedLength + 1 < CaretIndex)
+		  if (lastSeparatorIndex == 0 || lastSeparatorIndex + 1 < CaretIndex)
 		  {
 			FilterResults(true);
 		  }
@@ -673,14 +673,14 @@ namespace TorleTec.Controls.AutoCompleteTextBox
 
 	private void results_MouseDown(object sender, MouseButtonEventArgs e)
 	{
-	  ListBox test = sender as ListBox;
+	  ListBox listBox = sender as ListBox;
 
-	  if (test.SelectedItem != null)
+	  if (listBox.SelectedItem != null)
 	  {
 		// Clicks on the scroll bar's chrome and middle-button clicks do not pick an item.
 		if (!(e.OriginalSource is Microsoft.Windows.Themes.ScrollChrome) && e.MiddleButton != MouseButtonState.Pressed)
 		{
-		  AddItem(test.SelectedItem);
+		  AddItem(listBox.SelectedItem);
 		}
 	  }
 	}

@@ -287,8 +287,8 @@ namespace TorleTec.Controls.MultiSelectTreeView
             MultiSelectTreeViewItem parent = root.ParentMultiSelectTreeViewItem;
             if (parent != null)
             {
-                var oldSelectedState = parent.SomeChildSelected;
-                if (oldSelectedState && !parent.IsSelected)
+                var someChildSelected = parent.SomeChildSelected;
+                if (someChildSelected && !parent.IsSelected)
                 {
                     parent.IsSelected = true;
 
@@ -300,7 +300,7 @@ namespace TorleTec.Controls.MultiSelectTreeView
                 }
                 // Reads the value taken before the first branch, so a parent set just above is not
                 // cleared again here.
-                if (!oldSelectedState && parent.IsSelected)
+                if (!someChildSelected && parent.IsSelected)
                 {
                     parent.IsSelected = false;
 
