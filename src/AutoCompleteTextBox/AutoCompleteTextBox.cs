@@ -401,7 +401,7 @@ namespace TorleTec.Controls.AutoCompleteTextBox
 		// The order must match the indexes read in worker_DoWork: items, input, MaxResults,
 		// dispatch time.
 		parameters.Add(itemsAsObjectList);
-		parameters.Add(input.Clone());
+		parameters.Add(input);
 		parameters.Add(MaxResults);
 		parameters.Add(DateTime.Now);
 
@@ -447,7 +447,7 @@ namespace TorleTec.Controls.AutoCompleteTextBox
 	{
 	  if (popup != null)
 	  {
-		int position = (CaretIndex - 1);
+		int position = CaretIndex - 1;
 		while (position >= 0 && !Text[position].Equals(Separator))
 		{
 		  position -= 1;
